@@ -1,0 +1,9 @@
+using Newtonsoft.Json.Linq;
+
+namespace ObroBex.PosBridge.Services
+{
+    public interface IJsonCommandExecutor
+    {
+        JObject Execute(string command, JToken parameters);
+    }
+}

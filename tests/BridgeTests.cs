@@ -1,8 +1,10 @@
 using System;
 using System.Configuration;
 using System.IO;
+using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using System.Threading.Tasks;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using ObroBex.PosBridge;
@@ -44,6 +46,31 @@ namespace ObroBex.PosBridge.Tests
         public static JObject Call(string cmd, object parameters = null) =>
             Send(new JObject { ["id"] = 1, ["cmd"] = cmd, ["params"] = JObject.FromObject(parameters ?? new { }) }
                 .ToString(Formatting.None))[0];
+
+        /// <summary>Plays the printer behind a CUPS socket queue: takes one job and reads it until the connection closes.</summary>
+        public static async Task<byte[]> ReceiveJob(int port, Action sendJob)
+        {
+            var listener = new TcpListener(IPAddress.Loopback, port);
+            listener.Start();
+            try
+            {
+                sendJob();
+                var accept = listener.AcceptTcpClientAsync();
+                if (await Task.WhenAny(accept, Task.Delay(60000)) != accept)
+                    throw new TimeoutException("No job reached port " + port);
+                using (var client = accept.Result)
+                using (var data = new MemoryStream())
+                {
+                    client.ReceiveTimeout = 30000;
+                    client.GetStream().CopyTo(data);
+                    return data.ToArray();
+                }
+            }
+            finally
+            {
+                listener.Stop();
+            }
+        }
 
         public static string RepxFolder => Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Etiketler", "BarkodEtiketleri");
     }

@@ -6,6 +6,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -165,16 +166,23 @@ namespace ObroBex.SqlServerStandIn
             ushort nameLength = r.ReadUInt16();
             string proc = nameLength == 0xFFFF ? "#" + r.ReadUInt16() : Encoding.Unicode.GetString(r.ReadBytes(nameLength * 2));
             r.ReadUInt16(); // option flags
-            var values = new List<KeyValuePair<string, object>>();
-            while (r.BaseStream.Position < payload.Length)
-            {
-                string name = Encoding.Unicode.GetString(r.ReadBytes(r.ReadByte() * 2));
-                r.ReadByte(); // status flags
-                values.Add(new KeyValuePair<string, object>(name, ReadValue(r)));
-            }
-            if ((proc != "#10" && !proc.Equals("sp_executesql", StringComparison.OrdinalIgnoreCase)) || values.Count == 0)
+            if (proc != "#10" && !proc.Equals("sp_executesql", StringComparison.OrdinalIgnoreCase))
                 return ErrorReply("Desteklenmeyen RPC: " + proc, TokenDoneProc);
-            return Execute(db, (string)values[0].Value, values.GetRange(Math.Min(2, values.Count), values.Count - Math.Min(2, values.Count)), TokenDoneProc);
+            var values = new List<KeyValuePair<string, object>>();
+            try
+            {
+                while (r.BaseStream.Position < payload.Length)
+                {
+                    string name = Encoding.Unicode.GetString(r.ReadBytes(r.ReadByte() * 2));
+                    r.ReadByte(); // status flags
+                    values.Add(new KeyValuePair<string, object>(name, ReadValue(r)));
+                }
+            }
+            catch (NotSupportedException ex)
+            {
+                return ErrorReply(ex.Message, TokenDoneProc);
+            }
+            return Execute(db, (string)values[0].Value, values.Skip(2).ToList(), TokenDoneProc);
         }
 
         private static object ReadValue(BinaryReader r)
@@ -274,7 +282,7 @@ namespace ObroBex.SqlServerStandIn
                 }
                 return reply.ToArray();
             }
-            catch (Exception ex) when (ex is SqliteException || ex is NotSupportedException)
+            catch (SqliteException ex)
             {
                 return ErrorReply(ex.Message, doneToken);
             }

@@ -77,7 +77,7 @@ namespace ObroBex.SqlServerStandIn
                         {
                             case TypePrelogin: Send(stream, PreloginReply()); break;
                             case TypeLogin7: Send(stream, LoginReply(payload)); break;
-                            case TypeBatch: Send(stream, Execute(db, Encoding.Unicode.GetString(payload, AllHeadersLength(payload), payload.Length - AllHeadersLength(payload)), null, TokenDone)); break;
+                            case TypeBatch: Send(stream, Execute(db, BatchText(payload), null, TokenDone)); break;
                             case TypeRpc: Send(stream, Rpc(db, payload)); break;
                         }
                     }
@@ -157,6 +157,10 @@ namespace ObroBex.SqlServerStandIn
         }
 
         private static int AllHeadersLength(byte[] payload) => BitConverter.ToInt32(payload, 0);
+
+        /// <summary>A SQL batch is its ALL_HEADERS, then the statement text in UTF-16.</summary>
+        private static string BatchText(byte[] payload) =>
+            Encoding.Unicode.GetString(payload, AllHeadersLength(payload), payload.Length - AllHeadersLength(payload));
 
         /// <summary>sp_executesql: the statement, its declaration, then the parameters bound by name.</summary>
         private static byte[] Rpc(SqliteConnection db, byte[] payload)

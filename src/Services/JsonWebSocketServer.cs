@@ -1,5 +1,6 @@
 using System;
 using System.Configuration;
+using System.Linq;
 using System.Net;
 using System.Net.WebSockets;
 using System.Text;
@@ -115,6 +116,16 @@ namespace ObroBex.PosBridge.Services
             WebSocketContext wsContext;
             try
             {
+                // Browsers always send Origin; only the pages listed in WebSocketAllowedOrigins may
+                // connect, so another site opened in the same browser cannot drive the bridge.
+                string origin = context.Request.Headers["Origin"];
+                if (origin != null && !IsAllowedOrigin(origin))
+                {
+                    _log("WebSocket reddedildi, izin verilmeyen origin: " + origin);
+                    context.Response.StatusCode = 403;
+                    context.Response.Close();
+                    return;
+                }
                 wsContext = await context.AcceptWebSocketAsync(null).ConfigureAwait(false);
             }
             catch (Exception ex)
@@ -180,6 +191,11 @@ namespace ObroBex.PosBridge.Services
                 ws.Dispose();
             }
         }
+
+        private static bool IsAllowedOrigin(string origin) =>
+            (ConfigurationManager.AppSettings["WebSocketAllowedOrigins"] ?? "")
+                .Split(new[] { ',', ';', ' ' }, StringSplitOptions.RemoveEmptyEntries)
+                .Any(o => string.Equals(o.TrimEnd('/'), origin, StringComparison.OrdinalIgnoreCase));
 
         public void Dispose() => Stop();
     }

@@ -61,9 +61,9 @@ namespace ObroBex.PosBridge
                     TxtYazarkasaPort.Text = ConfigurationManager.AppSettings["InposPort"] ?? "9000";
                 }
             }
-            catch
+            catch (Exception ex)
             {
-                // ignore
+                AppendLog("Yazarkasa ayarları okunamadı: " + ex.Message);
             }
 
             ApplyYazarkasaFieldsToRuntime();
@@ -174,7 +174,7 @@ namespace ObroBex.PosBridge
             string appPath = Path.Combine(appDirectory, "inposgmp3.exe");
             if (File.Exists(appPath))
             {
-                Process proc = new Process();
+                using Process proc = new Process();
                 proc.StartInfo.FileName = appPath;
                 proc.StartInfo.WorkingDirectory = appDirectory;
                 proc.Start();

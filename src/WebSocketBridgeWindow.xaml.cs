@@ -96,7 +96,7 @@ namespace ObroBex.PosBridge
             string appPath = Path.Combine(appDirectory, "inposgmp3.exe");
             if (File.Exists(appPath))
             {
-                Process proc = new Process();
+                using Process proc = new Process();
                 proc.StartInfo.FileName = appPath;
                 proc.StartInfo.WorkingDirectory = appDirectory;
                 proc.Start();

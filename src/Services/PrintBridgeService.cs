@@ -191,7 +191,7 @@ namespace ObroBex.PosBridge.Services
             if (!File.Exists(repxPath))
                 throw new FileNotFoundException(".repx dosyası bulunamadı: " + repxPath);
 
-            var report = new XtraReport();
+            using var report = new XtraReport();
             report.LoadLayout(repxPath);
             // dataRows verilirse DataSource olarak atanır.
             if (dataRows != null && dataRows.Count > 0)

@@ -27,7 +27,7 @@ namespace DevExpress.XtraReports.Parameters
 
 namespace DevExpress.XtraReports.UI
 {
-    public class XtraReport
+    public class XtraReport : System.ComponentModel.Component
     {
         public object DataSource { get; set; }
         public ParameterCollection Parameters { get; } = new ParameterCollection();

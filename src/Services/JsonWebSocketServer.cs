@@ -194,7 +194,7 @@ namespace ObroBex.PosBridge.Services
 
         private static bool IsAllowedOrigin(string origin) =>
             (ConfigurationManager.AppSettings["WebSocketAllowedOrigins"] ?? "")
-                .Split(new[] { ',', ';', ' ' }, StringSplitOptions.RemoveEmptyEntries)
+                .Split(new[] { ',', ' ' }, StringSplitOptions.RemoveEmptyEntries)
                 .Any(o => string.Equals(o.TrimEnd('/'), origin, StringComparison.OrdinalIgnoreCase));
 
         public void Dispose() => Stop();

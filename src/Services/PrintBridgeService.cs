@@ -176,7 +176,7 @@ namespace ObroBex.PosBridge.Services
         /// <param name="parameters">Parametre adı-değer.</param>
         /// <param name="dataRows">Her satır bir dictionary; opsiyonel.</param>
         public bool PrintRepx(string printerName, string repxName, IDictionary<string, string> parameters,
-            System.Collections.Generic.IList<System.Collections.Generic.IDictionary<string, object>> dataRows = null)
+            IList<IDictionary<string, object>> dataRows = null)
         {
             if (string.IsNullOrWhiteSpace(printerName))
                 throw new ArgumentException("Yazıcı adı boş olamaz.", nameof(printerName));
@@ -207,7 +207,7 @@ namespace ObroBex.PosBridge.Services
                 {
                     var dr = dt.NewRow();
                     foreach (var kv in row)
-                        dr[kv.Key] = (kv.Value?.ToString() ?? "");
+                        dr[kv.Key] = kv.Value?.ToString() ?? "";
                     dt.Rows.Add(dr);
                 }
                 report.DataSource = dt;
@@ -280,8 +280,7 @@ namespace ObroBex.PosBridge.Services
             {
                 ptrUnmanagedBytes = Marshal.AllocCoTaskMem(data.Length);
                 Marshal.Copy(data, 0, ptrUnmanagedBytes, data.Length);
-                IntPtr hPrinter;
-                if (!OpenPrinter(printerName.Normalize(), out hPrinter, IntPtr.Zero))
+                if (!OpenPrinter(printerName.Normalize(), out IntPtr hPrinter, IntPtr.Zero))
                     return false;
                 bool success = false;
                 var di = new DOCINFOA { pDocName = "ObroBex Bridge Print", pDataType = dataType };
@@ -289,8 +288,7 @@ namespace ObroBex.PosBridge.Services
                 {
                     if (StartPagePrinter(hPrinter))
                     {
-                        int dwWritten;
-                        success = WritePrinter(hPrinter, ptrUnmanagedBytes, data.Length, out dwWritten);
+                        success = WritePrinter(hPrinter, ptrUnmanagedBytes, data.Length, out _);
                         EndPagePrinter(hPrinter);
                     }
                     EndDocPrinter(hPrinter);

@@ -16,7 +16,7 @@ namespace ObroBex.PosBridge.Services
 {
     /// <summary>
     /// Ham ESC/POS yazdırma, şablon ve yazıcı bilgileri.
-    /// Bağlantı dizesi: ConfigurationManager.ConnectionStrings["ObroBexPrintDb"] veya ["ObroBexModel"] (PosBridge.exe.config).
+    /// Bağlantı dizesi: ConfigurationManager.ConnectionStrings["ObroBexPrintDb"] veya ["ObroBexModel"] (ObroBex.PosBridge.exe.config).
     /// </summary>
     public class PrintBridgeService
     {
